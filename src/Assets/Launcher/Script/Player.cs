@@ -3,14 +3,14 @@ using UnityEngine;
 
 public class Player : MonoBehaviour
 {
-    private Launcher _launcher;
+    private RMLauncher _launcher;
     public GameObject Target;
     public string Version_Launcher;
     public bool New_Launcher;
 
     private void Start()
     {
-        _launcher = Target.GetComponent<Launcher>();
+        _launcher = Target.GetComponent<RMLauncher>();
 
         if (File.Exists(Application.dataPath + "/rzz/player.rzz") == false)
         {

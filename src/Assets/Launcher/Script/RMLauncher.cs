@@ -50,7 +50,7 @@ public class RMLauncher : MonoBehaviour
         }
         else
         {
-            if (File.Exists(Application.dataPath + "/temp"))
+            if (Directory.Exists(Application.dataPath + "/temp"))
             {
                 File.Delete(Application.dataPath + "/temp/RizzMaker-Test.zip");
                 Directory.Delete(Application.dataPath + "/temp/RizzMaker-Test", true);
