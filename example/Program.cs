@@ -22,8 +22,8 @@ public static class Program
 
         while (!quit && !(inputEnded && clicks.IsEmpty))
         {
-            while (clicks.TryDequeue(out string name)) Click(launcher, name);
             PlayerLoop.RunFrame();
+            while (clicks.TryDequeue(out string name)) Click(launcher, name);
             Thread.Sleep(16);
         }
     }

@@ -107,7 +107,7 @@ public class LauncherTests
     }
 
     [Fact]
-    public void StartAfterUpdateCleansTemp()
+    public void StartAfterUpdateCleansTempThenNextStartStillChecksVersion()
     {
         Directory.CreateDirectory(dataPath + "/temp/RizzMaker-Test");
         File.WriteAllText(dataPath + "/temp/RizzMaker-Test.zip", "old");
@@ -115,6 +115,9 @@ public class LauncherTests
         PlayerLoop.RunFrame();
         Assert.False(File.Exists(dataPath + "/temp/RizzMaker-Test.zip"));
         Assert.False(Directory.Exists(dataPath + "/temp/RizzMaker-Test"));
+
+        RMLauncher next = Start("1.1");
+        RunUntil(() => next.Button_Games.activeSelf);
     }
 
     [Fact]

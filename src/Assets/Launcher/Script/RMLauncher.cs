@@ -50,7 +50,7 @@ public class RMLauncher : MonoBehaviour
         }
         else
         {
-            if (Directory.Exists(Application.dataPath + "/temp"))
+            if (Directory.Exists(Application.dataPath + "/temp/RizzMaker-Test"))
             {
                 File.Delete(Application.dataPath + "/temp/RizzMaker-Test.zip");
                 Directory.Delete(Application.dataPath + "/temp/RizzMaker-Test", true);
