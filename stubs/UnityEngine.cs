@@ -226,7 +226,7 @@ namespace UnityEngine.Networking
 {
     public class UnityWebRequest
     {
-        public enum Result { InProgress, Success, ConnectionError, ProtocolError, DataProcessingError }
+        public enum Result { InProgress, Success, ConnectionError, ProtocolError }
 
         private static readonly HttpClient Client = new HttpClient();
         private readonly string url;
