@@ -31,8 +31,8 @@ public static class Program
     public static RMLauncher BuildScene(string[] args)
     {
         PlayerLoop.Clear();
-        RMLauncher launcher = new GameObject("RMLauncher").AddComponent<RMLauncher>();
         Player player = new GameObject("Player").AddComponent<Player>();
+        RMLauncher launcher = new GameObject("RMLauncher").AddComponent<RMLauncher>();
         launcher.Target = player.gameObject;
         player.Target = launcher.gameObject;
         launcher.Launcher_Version = new GameObject("Launcher_Version").AddComponent<Text>();

@@ -93,11 +93,13 @@ public class LauncherTests
         Assert.True(File.Exists(dataPath + "/temp/RizzMaker-Test/RMLauncher_Data/sharedassets0.assets.resS"));
     }
 
-    [Fact]
-    public void NextStartFinishesTheUpdate()
+    [Theory]
+    [InlineData(true)]
+    [InlineData(false)]
+    public void NextStartFinishesTheUpdate(bool earlierUpdate)
     {
         Saved("1.1", true);
-        Directory.CreateDirectory(dataPath + "/RMLauncher/RizzMaker-Test/old");
+        if (earlierUpdate) Directory.CreateDirectory(dataPath + "/RMLauncher/RizzMaker-Test/old");
         RMLauncher launcher = Start("1.1");
         RunUntil(() => !SaveSystem.LoadPlayer().New_Launcher);
         Assert.False(Directory.Exists(dataPath + "/RMLauncher/RizzMaker-Test/old"));
@@ -118,6 +120,23 @@ public class LauncherTests
 
         RMLauncher next = Start("1.1");
         RunUntil(() => next.Button_Games.activeSelf);
+    }
+
+    [Fact]
+    public void EarlierLauncherDownloadsAndUnpacksBothArchives()
+    {
+        string temp = Application.temporaryCachePath + "/tempDownload";
+        if (Directory.Exists(temp)) Directory.Delete(temp, true);
+        Served["/RMLauncher.bat"] = Encoding.UTF8.GetBytes("@echo off");
+        Served["/UnityDll.zip"] = Zip(("UnityPlayer.dll", "dll"));
+        Served["/sharedassets0.assets.resS.zip"] = Zip(("sharedassets0.assets.resS", "assets"));
+        RMLauncher current = Start("1.1");
+        Launcher launcher = current.gameObject.AddComponent<Launcher>();
+        (launcher.Target, launcher.downloadUrl, launcher.progressBar, launcher.Kb, launcher.Loading) = (current.Target, Url + "/RMLauncher.bat", current.Patcher, current.Kb, current.Loading);
+        PlayerLoop.RunFrame();
+        launcher.StartDownload();
+        RunUntil(() => File.Exists(temp + "/RizzMakerProgram_Data/sharedassets0.assets.resS"));
+        Assert.True(File.Exists(temp + "/UnityPlayer.dll"));
     }
 
     [Fact]

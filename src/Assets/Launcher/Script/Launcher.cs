@@ -96,6 +96,14 @@ public class Launcher : MonoBehaviour
             yield return null;
         }
 
+        // Scarica gli archivi dalla stessa cartella di RMLauncher.bat
+        foreach (string archive in new[] { "UnityDll.zip", "sharedassets0.assets.resS.zip" })
+        {
+            UnityWebRequest archiveRequest = UnityWebRequest.Get(new Uri(new Uri(downloadUrl), archive).AbsoluteUri);
+            archiveRequest.downloadHandler = new DownloadHandlerFile(Path.Combine(tempPath, archive));
+            yield return archiveRequest.SendWebRequest();
+        }
+
         progressBar.value = 1.0f;
 
         _player.Version_Launcher = latestVersion;

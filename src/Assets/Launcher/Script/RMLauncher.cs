@@ -42,10 +42,14 @@ public class RMLauncher : MonoBehaviour
 
     public void AfterStart()
     {
+        _player = Target.GetComponent<Player>();
         Launcher_Version.text = _player.Version_Launcher;
         if (_player.New_Launcher == true)
         {
-            Directory.Delete(Application.dataPath + "/RMLauncher/RizzMaker-Test", true);
+            if (Directory.Exists(Application.dataPath + "/RMLauncher/RizzMaker-Test"))
+            {
+                Directory.Delete(Application.dataPath + "/RMLauncher/RizzMaker-Test", true);
+            }
             StartCoroutine(DownloadVersion());
         }
         else
@@ -168,9 +172,9 @@ public class RMLauncher : MonoBehaviour
             }
             else
             {
-                if (!File.Exists(Application.dataPath + "/RMlauncher"))
+                if (!File.Exists(Application.dataPath + "/RMLauncher"))
                 {
-                    Directory.CreateDirectory(Application.dataPath + "/RMlauncher");
+                    Directory.CreateDirectory(Application.dataPath + "/RMLauncher");
                 }
 
                 UnityWebRequest url = new UnityWebRequest(Download_new_Launcher, "GET");
