@@ -132,7 +132,11 @@ public class LauncherTests
         Served["/sharedassets0.assets.resS.zip"] = Zip(("sharedassets0.assets.resS", "assets"));
         RMLauncher current = Start("1.1");
         Launcher launcher = current.gameObject.AddComponent<Launcher>();
-        (launcher.Target, launcher.downloadUrl, launcher.progressBar, launcher.Kb, launcher.Loading) = (current.Target, Url + "/RMLauncher.bat", current.Patcher, current.Kb, current.Loading);
+        launcher.Target = current.Target;
+        launcher.downloadUrl = Url + "/RMLauncher.bat";
+        launcher.progressBar = current.Patcher;
+        launcher.Kb = current.Kb;
+        launcher.Loading = current.Loading;
         PlayerLoop.RunFrame();
         launcher.StartDownload();
         RunUntil(() => File.Exists(temp + "/RizzMakerProgram_Data/sharedassets0.assets.resS"));
