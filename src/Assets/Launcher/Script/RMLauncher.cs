@@ -20,7 +20,7 @@ public class RMLauncher : MonoBehaviour
     [Header("Launcher")]
     public string Download_Launch_Version;
     public Text Launcher_Version;
-    private string inp_ln;
+    private string latestVersion;
 
     public string Download_new_Launcher;
     public Slider Patcher;
@@ -95,17 +95,17 @@ public class RMLauncher : MonoBehaviour
         StreamReader reader = new StreamReader(_path);
         while (!reader.EndOfStream)
         {
-            inp_ln = reader.ReadLine();
+            latestVersion = reader.ReadLine();
         }
         reader.Close();
 
-        if (_player.Version_Launcher != inp_ln)
+        if (_player.Version_Launcher != latestVersion)
         {
             New_Versione_Mex.SetActive(true);
         }
         else
         {
-            _player.Version_Launcher = inp_ln;
+            _player.Version_Launcher = latestVersion;
             Launcher_Version.text = _player.Version_Launcher;
             Button_Games.SetActive(true);
         }
@@ -146,7 +146,7 @@ public class RMLauncher : MonoBehaviour
             ZipFile.ExtractToDirectory(Application.dataPath + "/temp/RizzMaker-Test/RMLauncher_Data/sharedassets0.assets.resS.zip", Application.dataPath + "/temp/RizzMaker-Test/RMLauncher_Data");
 
             _player.New_Launcher = true;
-            _player.Version_Launcher = inp_ln;
+            _player.Version_Launcher = latestVersion;
             _player.SavePlayer();
 
             ProcessStartInfo myProcess = new ProcessStartInfo();
