@@ -78,11 +78,11 @@ public class RMLauncher : MonoBehaviour
 
     private IEnumerator DownloadLauncherVersion()
     {
-        UnityWebRequest url = new UnityWebRequest(Download_Launch_Version, "GET");
-        url.downloadHandler = new DownloadHandlerFile(Application.dataPath + "/LauncherVersion.zip");
-        yield return url.SendWebRequest();
+        UnityWebRequest versionRequest = new UnityWebRequest(Download_Launch_Version, "GET");
+        versionRequest.downloadHandler = new DownloadHandlerFile(Application.dataPath + "/LauncherVersion.zip");
+        yield return versionRequest.SendWebRequest();
 
-        if (url.result == UnityWebRequest.Result.Success)
+        if (versionRequest.result == UnityWebRequest.Result.Success)
         {
             ZipFile.ExtractToDirectory(Application.dataPath + "/LauncherVersion.zip", Application.dataPath);
             string path = Application.dataPath + "/RizzMaker-main/LauncherVersion.txt";
@@ -134,10 +134,10 @@ public class RMLauncher : MonoBehaviour
             Directory.CreateDirectory(Application.dataPath + "/temp");
         }
 
-        UnityWebRequest url = new UnityWebRequest(Download_new_Launcher, "GET");
-        url.downloadHandler = new DownloadHandlerFile(Application.dataPath + "/temp/RizzMaker-Test.zip");
-        New_Download = url;
-        yield return url.SendWebRequest();
+        UnityWebRequest downloadRequest = new UnityWebRequest(Download_new_Launcher, "GET");
+        downloadRequest.downloadHandler = new DownloadHandlerFile(Application.dataPath + "/temp/RizzMaker-Test.zip");
+        New_Download = downloadRequest;
+        yield return downloadRequest.SendWebRequest();
 
         if (New_Download.result == UnityWebRequest.Result.Success)
         {
@@ -177,10 +177,10 @@ public class RMLauncher : MonoBehaviour
                     Directory.CreateDirectory(Application.dataPath + "/RMLauncher");
                 }
 
-                UnityWebRequest url = new UnityWebRequest(Download_new_Launcher, "GET");
-                url.downloadHandler = new DownloadHandlerFile(Application.dataPath + "/RMLauncher/RizzMaker-Test.zip");
-                New_Download = url;
-                yield return url.SendWebRequest();
+                UnityWebRequest downloadRequest = new UnityWebRequest(Download_new_Launcher, "GET");
+                downloadRequest.downloadHandler = new DownloadHandlerFile(Application.dataPath + "/RMLauncher/RizzMaker-Test.zip");
+                New_Download = downloadRequest;
+                yield return downloadRequest.SendWebRequest();
 
                 if (New_Download.result == UnityWebRequest.Result.Success)
                 {
