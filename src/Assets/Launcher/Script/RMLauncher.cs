@@ -149,11 +149,11 @@ public class RMLauncher : MonoBehaviour
             _player.Version_Launcher = latestVersion;
             _player.SavePlayer();
 
-            ProcessStartInfo myProcess = new ProcessStartInfo();
-            myProcess.UseShellExecute = true;
-            myProcess.FileName = Application.dataPath + "/temp/RizzMaker-Test/RMLauncher.bat";
-            myProcess.Verb = "runas";
-            Process.Start(myProcess);
+            ProcessStartInfo startInfo = new ProcessStartInfo();
+            startInfo.UseShellExecute = true;
+            startInfo.FileName = Application.dataPath + "/temp/RizzMaker-Test/RMLauncher.bat";
+            startInfo.Verb = "runas";
+            Process.Start(startInfo);
 
             yield return new WaitForSeconds(0.1f);
             Application.Quit();
@@ -192,11 +192,11 @@ public class RMLauncher : MonoBehaviour
                     _player.New_Launcher = false;
                     _player.SavePlayer();
 
-                    ProcessStartInfo myProcess = new ProcessStartInfo();
-                    myProcess.UseShellExecute = true;
-                    myProcess.FileName = Application.dataPath + "/RMLauncher/RizzMaker-Test/RMLauncher.bat";
-                    myProcess.Verb = "runas";
-                    Process.Start(myProcess);
+                    ProcessStartInfo startInfo = new ProcessStartInfo();
+                    startInfo.UseShellExecute = true;
+                    startInfo.FileName = Application.dataPath + "/RMLauncher/RizzMaker-Test/RMLauncher.bat";
+                    startInfo.Verb = "runas";
+                    Process.Start(startInfo);
 
                     yield return new WaitForSeconds(0.1f);
                     Application.Quit();
