@@ -107,15 +107,14 @@ public class Launcher : MonoBehaviour
         progressBar.value = 1.0f;
 
         _player.Version_Launcher = latestVersion;
-        string destinationFolder = tempPath;
-        string destinationFolder2 = tempPath +"/RizzMakerProgram_Data";
+        string programDataFolder = tempPath +"/RizzMakerProgram_Data";
 
         // Estrai la cartella da UnityDLL.zip
         string sourceFilePath = Path.Combine(tempPath, "UnityDll.zip");
-        ZipFile.ExtractToDirectory(sourceFilePath, destinationFolder);
+        ZipFile.ExtractToDirectory(sourceFilePath, tempPath);
 
-        string source2FilePath = Path.Combine(tempPath, "sharedassets0.assets.resS.zip");
-        ZipFile.ExtractToDirectory(source2FilePath, destinationFolder2);
+        string sharedAssetsFilePath = Path.Combine(tempPath, "sharedassets0.assets.resS.zip");
+        ZipFile.ExtractToDirectory(sharedAssetsFilePath, programDataFolder);
 
         // Avvia il nuovo file RMLauncher.bat
         Process.Start(tempFilePath);
